@@ -1,0 +1,10 @@
+namespace QuickerOcrLite.Logging;
+
+internal enum OcrLogLevel
+{
+    Debug,
+    Info,
+    Warning,
+    Error,
+    Fatal,
+}
