@@ -1,5 +1,6 @@
 using QuickerOcrLite.Agent;
 using QuickerOcrLite.Contracts;
+using SkiaSharp;
 
 namespace QuickerOcrLite.Pipeline;
 
@@ -7,6 +8,7 @@ namespace QuickerOcrLite.Pipeline;
 internal sealed class AgentEngineCache : IAsyncDisposable
 {
     private readonly Dictionary<string, OcrEngine> _engines = new();
+    private readonly Dictionary<string, TableStructureRecognizer> _tables = new();
     private AgentCliOptions _options = new();
 
     public string? ActiveModelsDir { get; private set; }
@@ -38,19 +40,47 @@ internal sealed class AgentEngineCache : IAsyncDisposable
         throw new NotSupportedException("cutout is not supported yet.");
 
     public Task<TableRecognizeResult> RecognizeTableFileAsync(string path, string tableModelsDir, bool doAngle) =>
-        throw new NotSupportedException("table is not supported yet.");
+        RecognizeTableAsync(path, null, tableModelsDir, doAngle);
 
     public Task<TableRecognizeResult> RecognizeTableBytesAsync(byte[] bytes, string tableModelsDir, bool doAngle) =>
-        throw new NotSupportedException("table is not supported yet.");
+        RecognizeTableAsync(null, bytes, tableModelsDir, doAngle);
 
     public ValueTask DisposeAsync()
     {
-        foreach (var engine in _engines.Values)
+        foreach (var engine in _engines.Values.Concat<IDisposable>(_tables.Values))
         {
             engine.Dispose();
         }
 
         _engines.Clear();
+        _tables.Clear();
         return ValueTask.CompletedTask;
+    }
+
+    /// <summary>Table structure (loaded once per folder) plus the active engine's OCR of the same image.</summary>
+    private async Task<TableRecognizeResult> RecognizeTableAsync(string? path, byte[]? bytes, string tableModelsDir, bool doAngle)
+    {
+        var engine = Active;
+        if (!_tables.TryGetValue(tableModelsDir, out var table))
+        {
+            using var session = OcrEngine.CreateSessionOptions(_options, false, out _);
+            _tables[tableModelsDir] = table = new TableStructureRecognizer(tableModelsDir, session);
+        }
+
+        SKBitmap bitmap;
+        try
+        {
+            bitmap = OcrEngine.Decode(path, bytes);
+        }
+        catch (InvalidDataException ex)
+        {
+            return new TableRecognizeResult { Error = ex.Message };
+        }
+
+        using (bitmap)
+        {
+            var text = await engine.RecognizeTableTextAsync(bitmap, doAngle);
+            return table.Recognize(bitmap, text.Blocks);
+        }
     }
 }
