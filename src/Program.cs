@@ -135,7 +135,7 @@ internal class Program
                     break;
                 }
 
-                if (options.MaxIdleSeconds > 0)
+                if (options.MaxIdleSeconds > 0 && DateTime.UtcNow >= lastRequestUtc.AddSeconds(options.MaxIdleSeconds))
                 {
                     OcrLog.Info("Agent", "Idle timeout, exiting.");
                     break;

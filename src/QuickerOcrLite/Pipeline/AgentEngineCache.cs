@@ -1,5 +1,6 @@
 using QuickerOcrLite.Agent;
 using QuickerOcrLite.Contracts;
+using QuickerOcrLite.Logging;
 using SkiaSharp;
 
 namespace QuickerOcrLite.Pipeline;
@@ -10,6 +11,7 @@ internal sealed class AgentEngineCache : IAsyncDisposable
     private readonly Dictionary<string, OcrEngine> _engines = new();
     private readonly Dictionary<string, TableStructureRecognizer> _tables = new();
     private AgentCliOptions _options = new();
+    private CutoutEngine? _cutout;
 
     public string? ActiveModelsDir { get; private set; }
     public int CachedCount => _engines.Count;
@@ -34,10 +36,35 @@ internal sealed class AgentEngineCache : IAsyncDisposable
         return Task.FromResult(cold);
     }
 
-    public Task TrimIdleCutoutEngineAsync(DateTime utcNow) => Task.CompletedTask;
+    /// <summary>Disposes the cutout engine once unused for CutoutIdleUnloadSeconds (0 keeps it).</summary>
+    public Task TrimIdleCutoutEngineAsync(DateTime utcNow)
+    {
+        var idle = _options.CutoutIdleUnloadSeconds;
+        if (_cutout is not null && idle > 0 && utcNow - _cutout.LastUsedUtc >= TimeSpan.FromSeconds(idle))
+        {
+            OcrLog.Info("Cutout", $"cutout engine unloaded after {idle}s idle ({_cutout.ModelsDir})");
+            _cutout.Dispose();
+            _cutout = null;
+        }
 
-    public Task<CutoutResult> CutoutBytesAsync(byte[] bytes, string modelsDir) =>
-        throw new NotSupportedException("cutout is not supported yet.");
+        return Task.CompletedTask;
+    }
+
+    /// <summary>One cutout engine at a time, (re)loaded when a request names another folder.</summary>
+    public Task<CutoutResult> CutoutBytesAsync(byte[] bytes, string modelsDir)
+    {
+        var full = Path.GetFullPath(modelsDir);
+        if (_cutout?.ModelsDir != full)
+        {
+            _cutout?.Dispose();
+            _cutout = null;
+            using var session = OcrEngine.CreateSessionOptions(_options, _options.CutoutForceCpu, out var provider);
+            _cutout = new CutoutEngine(full, session);
+            OcrLog.Info("Cutout", $"cutout engine loaded {provider} models={full}");
+        }
+
+        return Task.FromResult(_cutout.Cutout(bytes));
+    }
 
     public Task<TableRecognizeResult> RecognizeTableFileAsync(string path, string tableModelsDir, bool doAngle) =>
         RecognizeTableAsync(path, null, tableModelsDir, doAngle);
@@ -54,6 +81,7 @@ internal sealed class AgentEngineCache : IAsyncDisposable
 
         _engines.Clear();
         _tables.Clear();
+        _cutout?.Dispose();
         return ValueTask.CompletedTask;
     }
 
