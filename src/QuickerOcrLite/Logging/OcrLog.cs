@@ -4,12 +4,13 @@ namespace QuickerOcrLite.Logging;
 internal static class OcrLog
 {
     private static readonly object Gate = new();
+    private static readonly string DefaultDirectory = Path.Combine(AppContext.BaseDirectory, "logs");
     private static OcrLogOptions _options = new() { FileEnabled = false };
     private static StreamWriter? _file;
 
     public static bool FileEnabled => _file != null;
     public static string? ActiveFilePath { get; private set; }
-    public static string Directory { get; private set; } = Path.Combine(AppContext.BaseDirectory, "logs");
+    public static string Directory { get; private set; } = DefaultDirectory;
 
     public static void Configure(OcrLogOptions options)
     {
@@ -19,7 +20,7 @@ internal static class OcrLog
             _file?.Dispose();
             _file = null;
             ActiveFilePath = null;
-            Directory = Path.GetFullPath(options.LogDirectory ?? Path.Combine(AppContext.BaseDirectory, "logs"));
+            Directory = Path.GetFullPath(options.LogDirectory ?? DefaultDirectory);
             if (!options.FileEnabled)
             {
                 return;

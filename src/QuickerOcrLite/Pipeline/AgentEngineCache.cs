@@ -1,7 +1,6 @@
 using QuickerOcrLite.Agent;
 using QuickerOcrLite.Contracts;
 using QuickerOcrLite.Logging;
-using SkiaSharp;
 
 namespace QuickerOcrLite.Pipeline;
 
@@ -95,20 +94,7 @@ internal sealed class AgentEngineCache : IAsyncDisposable
             _tables[tableModelsDir] = table = new TableStructureRecognizer(tableModelsDir, session);
         }
 
-        SKBitmap bitmap;
-        try
-        {
-            bitmap = OcrEngine.Decode(path, bytes);
-        }
-        catch (InvalidDataException ex)
-        {
-            return new TableRecognizeResult { Error = ex.Message };
-        }
-
-        using (bitmap)
-        {
-            var text = await engine.RecognizeTableTextAsync(bitmap, doAngle);
-            return table.Recognize(bitmap, text.Blocks);
-        }
+        return await OcrEngine.WithImageAsync(path, bytes, error => new TableRecognizeResult { Error = error },
+            async bitmap => table.Recognize(bitmap, (await engine.RecognizeTableTextAsync(bitmap, doAngle)).Blocks));
     }
 }

@@ -123,7 +123,8 @@ internal sealed class OcrEngine : IDisposable
 
     public void Dispose() => _ocr.Dispose();
 
-    private static async Task<OcrRecognizeResult> RunAsync(string? path, byte[]? bytes, Func<SKBitmap, Task<OcrRecognizeResult>> run)
+    /// <summary>Runs on the decoded image, or answers <paramref name="failed"/> with the error that names it.</summary>
+    internal static async Task<T> WithImageAsync<T>(string? path, byte[]? bytes, Func<string, T> failed, Func<SKBitmap, Task<T>> run)
     {
         SKBitmap bitmap;
         try
@@ -132,7 +133,7 @@ internal sealed class OcrEngine : IDisposable
         }
         catch (InvalidDataException ex)
         {
-            return new OcrRecognizeResult { Error = ex.Message };
+            return failed(ex.Message);
         }
 
         using (bitmap)
@@ -140,6 +141,9 @@ internal sealed class OcrEngine : IDisposable
             return await run(bitmap);
         }
     }
+
+    private static Task<OcrRecognizeResult> RunAsync(string? path, byte[]? bytes, Func<SKBitmap, Task<OcrRecognizeResult>> run) =>
+        WithImageAsync(path, bytes, error => new OcrRecognizeResult { Error = error }, run);
 
     /// <summary>Long side capped at LargeImageMaxSide for large images, else at MaxSide.</summary>
     private RapidOcrOptions DetectionOptions(SKBitmap bitmap, bool doAngle)

@@ -151,11 +151,12 @@ internal sealed class TableStructureRecognizer : IDisposable
     private static void FillText(List<TableCell> cells, IEnumerable<OcrTextBlock> blocks)
     {
         var texts = cells.ToDictionary(c => c, _ => new List<string>());
+        var bounds = cells.Select(c => (Cell: c, Rect: Bounds(c.Points))).ToList();
         foreach (var block in blocks)
         {
             var box = Bounds(block.Points);
-            var cell = cells.FirstOrDefault(c => Bounds(c.Points).Contains(box.MidX, box.MidY))
-                ?? cells.Select(c => (Cell: c, Area: Area(SKRect.Intersect(Bounds(c.Points), box)))).Where(o => o.Area > 0).MaxBy(o => o.Area).Cell;
+            var cell = bounds.FirstOrDefault(o => o.Rect.Contains(box.MidX, box.MidY)).Cell
+                ?? bounds.Select(o => (o.Cell, Area: Area(SKRect.Intersect(o.Rect, box)))).Where(o => o.Area > 0).MaxBy(o => o.Area).Cell;
             if (cell is not null)
             {
                 texts[cell].Add(block.Text);
