@@ -92,4 +92,16 @@ public class AgentJobTests
         Assert.Equal(0, await agent.ExitCodeAsync());
         Assert.Contains(logLine, agent.Log);
     }
+
+    [Fact]
+    public async Task Watched_agent_waits_out_its_idle_time()
+    {
+        // The agent runs as "dotnet", so the host stays alive; a 1 s host poll must not end a 4 s idle time.
+        using var agent = new AgentProcess("--idle", "4", "--watch-host", "dotnet", "--host-poll", "1");
+        await agent.SendAsync(new { Version = 4, Command = "ping" });
+        await Task.Delay(2500);
+        Assert.False(agent.Process.HasExited);
+        Assert.Equal(0, await agent.ExitCodeAsync());
+        Assert.Contains("Idle timeout, exiting.", agent.Log);
+    }
 }
