@@ -172,14 +172,14 @@ internal class Program
                 if (string.Equals(command, "exit", StringComparison.OrdinalIgnoreCase))
                 {
                     OcrLog.Info("Agent", "exit requested");
-                    await BinaryFormatterPipeCodec.WriteAsync(server, OcrAgentJson.SerializeResponse(new OcrAgentResponse { IsSuccess = true, Data = "bye", Version = 4 }));
+                    await BinaryFormatterPipeCodec.WriteAsync(server, OcrAgentJson.SerializeResponse(new OcrAgentResponse { IsSuccess = true, Data = "bye", Version = OcrAgentProtocol.MaxVersion }));
                     break;
                 }
 
                 if (string.Equals(command, "ping", StringComparison.OrdinalIgnoreCase))
                 {
                     OcrLog.Debug("Agent", "ping");
-                    await BinaryFormatterPipeCodec.WriteAsync(server, OcrAgentJson.SerializeResponse(new OcrAgentResponse { IsSuccess = true, Data = "pong", Version = 4 }));
+                    await BinaryFormatterPipeCodec.WriteAsync(server, OcrAgentJson.SerializeResponse(new OcrAgentResponse { IsSuccess = true, Data = "pong", Version = OcrAgentProtocol.MaxVersion }));
                     continue;
                 }
 
@@ -209,7 +209,7 @@ internal class Program
                         {
                             IsSuccess = true,
                             Data = OcrAgentJson.SerializeUseModelsResult(useResult),
-                            Version = 4
+                            Version = OcrAgentProtocol.MaxVersion
                         }));
                     }
                     catch (Exception ex)
@@ -246,7 +246,7 @@ internal class Program
                     {
                         IsSuccess = true,
                         Data = OcrAgentJson.SerializeCutoutResult(cutoutResult),
-                        Version = 4
+                        Version = OcrAgentProtocol.MaxVersion
                     }));
                     continue;
                 }
@@ -306,7 +306,7 @@ internal class Program
                         IsSuccess = tableResult.IsSuccess,
                         Data = tableResult.IsSuccess ? OcrAgentJson.SerializeTableRecognizeResult(tableResult) : string.Empty,
                         Error = tableResult.Error ?? string.Empty,
-                        Version = 4
+                        Version = OcrAgentProtocol.MaxVersion
                     }));
                     continue;
                 }
@@ -377,7 +377,7 @@ internal class Program
                     IsSuccess = result.IsSuccess,
                     Data = result.IsSuccess ? OcrAgentJson.SerializeRecognizeResult(result) : string.Empty,
                     Error = result.Error ?? string.Empty,
-                    Version = 4
+                    Version = OcrAgentProtocol.MaxVersion
                 }));
             }
             catch (OperationCanceledException)
@@ -466,7 +466,7 @@ internal class Program
             IsSuccess = false,
             Error = error,
             StackTrace = stack ?? string.Empty,
-            Version = 4
+            Version = OcrAgentProtocol.MaxVersion
         });
         await BinaryFormatterPipeCodec.WriteAsync(stream, json);
     }

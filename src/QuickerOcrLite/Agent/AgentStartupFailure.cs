@@ -22,7 +22,7 @@ internal static class AgentStartupFailure
                 IsSuccess = false,
                 Error = $"Agent start failed at {stage}: {exception.Message}",
                 StackTrace = exception.ToString(),
-                Version = 4,
+                Version = OcrAgentProtocol.MaxVersion,
             }));
         }
         catch (Exception ex)
