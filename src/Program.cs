@@ -323,8 +323,7 @@ internal class Program
                     if (detectOnly && imageBytes is not null)
                     {
                         // detect 走 DetectRegionsFileAsync：base64 先写到临时 PNG，结束后清理。
-                        var tempDir = Path.GetTempPath();
-                        detectTempImagePath = Path.Combine(tempDir, $"qk-ocr-detect-{Guid.NewGuid():N}.png");
+                        detectTempImagePath = Path.Combine(Path.GetTempPath(), $"qk-ocr-detect-{Guid.NewGuid():N}.png");
                         await File.WriteAllBytesAsync(detectTempImagePath, imageBytes);
                         result = await requestEngine.DetectRegionsFileAsync(detectTempImagePath);
                     }
