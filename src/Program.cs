@@ -454,7 +454,6 @@ internal class Program
     internal static bool IsKnownCommand(string? command) =>
         string.IsNullOrWhiteSpace(command) ||
         string.Equals(command, "text", StringComparison.OrdinalIgnoreCase) ||
-        string.Equals(command, "Text", StringComparison.OrdinalIgnoreCase) ||
         string.Equals(command, "detect", StringComparison.OrdinalIgnoreCase) ||
         string.Equals(command, "table", StringComparison.OrdinalIgnoreCase);
 
